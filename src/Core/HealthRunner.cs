@@ -14,25 +14,6 @@ using System.Threading;
 
 namespace Belrerex.SupportTool.Core
 {
-    // What the client sees. Verdict first, in one plain sentence; everything else is in the report.
-    public sealed class Check
-    {
-        public string Area;
-        public string Status;   // OK | WARN | FAIL
-        public string Detail;
-        public string Owner;    // CLIENT | ADMIN | null
-    }
-
-    public sealed class HealthResult
-    {
-        public string Verdict = "";
-        public string Level = "OK";        // OK | WARN | FAIL
-        public string ReportPath;
-        public string BundlePath;
-        public readonly List<Check> Checks = new List<Check>();
-        public int Fails, Warns;
-    }
-
     public static class HealthRunner
     {
         public static HttpClient CreateSharedHttp(int timeoutSeconds = 10)
