@@ -18,7 +18,37 @@ namespace Belrerex.SupportTool.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "jalleren-tests-" + Guid.NewGuid().ToString("N"));
 
-        static Sandbox() { AppPaths.Init(new[] { "--selftest", Path.Combine(Root, "selftest.txt"), "--sandbox", Root }); }
+        static readonly string[] Args = { "--selftest", Path.Combine(Root, "selftest.txt"), "--sandbox", Root };
+
+        /// <summary>Puts AppPaths in the sandbox; every test starts with it.</summary>
+        public static void Enter() { AppPaths.Init(Args); }
+
+        /// <summary>Runs the body outside the sandbox, on a made-up profile inside it, then goes back.</summary>
+        public static void Outside(Action body)
+        {
+            AppPaths.Init(new[] { "--profile", Path.Combine(Root, "outside") });
+            try { body(); } finally { Enter(); }
+        }
+
+        /// <summary>Makes a file impossible to delete (even for root) until the returned handle is disposed.</summary>
+        public static IDisposable Lock(string path)
+        {
+            Chattr("+i", path);
+            return new Unlock(() => Chattr("-i", path));
+        }
+
+        static void Chattr(string flag, string path)
+        {
+            using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("chattr", flag + " \"" + path + "\"") { UseShellExecute = false }))
+                p.WaitForExit();
+        }
+
+        sealed class Unlock : IDisposable
+        {
+            readonly Action _a;
+            public Unlock(Action a) { _a = a; }
+            public void Dispose() { _a(); }
+        }
 
         /// <summary>Empties the connector's folders and writes the given files into its data folder.</summary>
         public static string Connector(params string[] nameThenText)
@@ -58,6 +88,11 @@ namespace Belrerex.SupportTool.Tests
             Environment.SetEnvironmentVariable(name, value);
             try { body(); } finally { Environment.SetEnvironmentVariable(name, old); }
         }
+    }
+
+    public abstract class SandboxTest
+    {
+        protected SandboxTest() { Sandbox.Enter(); }
     }
 
     /// <summary>An HTTP server on 127.0.0.1 that answers through the test's handler and keeps what it was sent.</summary>
