@@ -93,7 +93,7 @@ namespace Belrerex.SupportTool.Pages
             {
                 DriveHintText.Text = drive + " is an SSD. Windows TRIM clears raw blocks quickly after permanent deletion, so Layer 1 (Recycle Bin) and Layer 2 (Shadow Copies) give the best chance here.";
             }
-            else if (kind == DriveKind.Unknown || kind == DriveKind.Removable)
+            else if (kind == DriveKind.HardDisk || kind == DriveKind.Removable)
             {
                 DriveHintText.Text = drive + " is a " + (kind == DriveKind.Removable ? "USB / removable drive" : "Hard Disk") + ". Deep NTFS Scan (Layer 3) works well here — avoid saving new files onto " + drive + " until recovery finishes.";
             }
