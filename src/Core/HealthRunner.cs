@@ -31,6 +31,19 @@ namespace Belrerex.SupportTool.Core
 
         static string P(string name) { return Path.Combine(AppPaths.DataRoot, name); }
 
+        /// <summary>The server checked when the connector has no server address saved.</summary>
+        public const string DefaultServer = "https://api.syncdesk.example";
+
+        /// <summary>Where DREAM Remote Help is installed.</summary>
+        public static string[] RemoteHelpPaths()
+        {
+            return new[] {
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "DREAM Remote Help", "DreamRemoteHelp.exe"),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "DreamRemoteHelp", "DreamRemoteHelp.exe"),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "DREAM Remote Help", "DreamRemoteHelp.exe"),
+            };
+        }
+
         // ------------------------------------------------------------------ quick checks
         public static bool TestPort(string host, int port, int ms)
         {
@@ -80,7 +93,7 @@ namespace Belrerex.SupportTool.Core
             ConnectorStatus st = ConnectorOps.GetStatus();
             // With no server address saved, the default host is checked instead, so the server and
             // clock checks still run on a computer that was never paired.
-            string server = string.IsNullOrWhiteSpace(st.ServerUrl) ? "https://api.syncdesk.example" : st.ServerUrl.Trim().TrimEnd('/');
+            string server = string.IsNullOrWhiteSpace(st.ServerUrl) ? DefaultServer : st.ServerUrl.Trim().TrimEnd('/');
             if (!st.Installed)
                 add("Install", "FAIL",
                     "The Belrerex connector is not set up for this Windows user. Install it from syncdesk.example and sign in. " +
@@ -297,12 +310,7 @@ namespace Belrerex.SupportTool.Core
                 if (AppPaths.IsSandbox) add("Remote Help", "OK", "Sandbox: Remote Help relay check skipped.", null);
                 else
                 {
-                    string[] rhPaths = {
-                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "DREAM Remote Help", "DreamRemoteHelp.exe"),
-                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "DreamRemoteHelp", "DreamRemoteHelp.exe"),
-                        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "DREAM Remote Help", "DreamRemoteHelp.exe"),
-                    };
-                    bool rhInstalled = rhPaths.Any(File.Exists);
+                    bool rhInstalled = RemoteHelpPaths().Any(File.Exists);
                     // This relay probe runs even when Remote Help is not installed. Its result
                     // only matters when it is installed, but it can still add up to 2 s to every
                     // run.
