@@ -537,6 +537,30 @@ namespace Belrerex.SupportTool.Core
             }
         }
 
+        /// <summary>
+        /// The daily snapshot (vault.daily): once a day, with the saved sources and vault folder
+        /// and no passphrase (none is stored), keeping 30 as the page does. Null when not due or failed.
+        /// </summary>
+        public static VaultRunResult BackUpIfDue()
+        {
+            string today = DateTime.Now.ToString("yyyyMMdd");
+            if (!Settings.GetBool("vault.daily", false) || Settings.GetString("vault.last_day") == today) return null;
+            try
+            {
+                var sources = (Settings.GetString("vault.sources") ?? "").Split('|').Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
+                string dir = Settings.GetString("vault.dir");
+                var run = CreateSnapshot(sources, string.IsNullOrWhiteSpace(dir) ? DefaultVaultDir(sources) : dir, "", 30, null, System.Threading.CancellationToken.None);
+                Settings.Set("vault.last_day", today);
+                Log.Write("vault: daily snapshot " + run.Snapshot.FileName);
+                return run;
+            }
+            catch (Exception ex)
+            {
+                Log.Write("vault: daily snapshot failed: " + ex.Message);
+                return null;
+            }
+        }
+
         public static string BuildWhatsAppSummaryUrl(VaultRunResult res)
         {
             if (res == null || res.Snapshot == null) return "https://wa.me/";

@@ -74,5 +74,25 @@ namespace Belrerex.SupportTool.Tests
             Assert.Throws<InvalidOperationException>(() => TallyVault.CreateSnapshot(new[] { Sandbox.Folder("empty") }, Sandbox.Folder("vault"), "", 30, null, CancellationToken.None));
             Assert.Throws<InvalidOperationException>(() => TallyVault.CreateSnapshot(new[] { data }, AppPaths.AppHome, "", 30, null, CancellationToken.None));
         }
+
+        [Fact]
+        public void TheDailySnapshotRunsOnceADayWhenSwitchedOn()
+        {
+            string vault = Sandbox.Folder("daily");
+            Settings.Set("vault.sources", TallyData());
+            Settings.Set("vault.dir", vault);
+            Settings.Set("vault.last_day", null);
+            try
+            {
+                Settings.Set("vault.daily", false);
+                Assert.Null(TallyVault.BackUpIfDue());
+                Settings.Set("vault.daily", true);
+                Assert.NotNull(TallyVault.BackUpIfDue());
+                Assert.Equal(DateTime.Now.ToString("yyyyMMdd"), Settings.GetString("vault.last_day"));
+                Assert.Null(TallyVault.BackUpIfDue());
+                Assert.Single(TallyVault.ListSnapshots(vault));
+            }
+            finally { Settings.Set("vault.daily", false); }
+        }
     }
 }

@@ -20,6 +20,11 @@ namespace Belrerex.SupportTool.Tests
 
         static readonly string[] Args = { "--selftest", Path.Combine(Root, "selftest.txt"), "--sandbox", Root };
 
+        static Sandbox()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch { } };
+        }
+
         /// <summary>Puts AppPaths in the sandbox; every test starts with it.</summary>
         public static void Enter() { AppPaths.Init(Args); }
 
