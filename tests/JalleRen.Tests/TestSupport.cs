@@ -16,13 +16,14 @@ namespace Belrerex.SupportTool.Tests
     /// <summary>The self-test sandbox every test works in, with a fresh connector folder on demand.</summary>
     public static class Sandbox
     {
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "jalleren-tests-" + Guid.NewGuid().ToString("N"));
+        /// <summary>Emptied when the tests start, so no run leaves another's files behind.</summary>
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "jalleren-tests");
 
         static readonly string[] Args = { "--selftest", Path.Combine(Root, "selftest.txt"), "--sandbox", Root };
 
         static Sandbox()
         {
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch { } };
+            if (Directory.Exists(Root)) Directory.Delete(Root, true);
         }
 
         /// <summary>Puts AppPaths in the sandbox; every test starts with it.</summary>
