@@ -28,7 +28,8 @@ namespace Belrerex.SupportTool
         // The pages that exist, each created once, on first use.
         readonly Dictionary<string, Func<UserControl>> _factories = new Dictionary<string, Func<UserControl>>
         {
-            { "cadoctor", () => new CaDoctorPage() }, { "vault", () => new TallyVaultPage() }, { "suite", () => new DreamSuitePage() },
+            { "health", () => new HealthPage() }, { "fix", () => new FixPage() }, { "connector", () => new ConnectorPage() },
+            { "clean", () => new CleanPage() }, { "cadoctor", () => new CaDoctorPage() }, { "vault", () => new TallyVaultPage() }, { "suite", () => new DreamSuitePage() },
             { "disk", () => new DiskPage() }, { "startup", () => new StartupPage() }, { "programs", () => new ProgramsPage() },
             { "privacy", () => new PrivacyPage() }, { "recovery", () => new RecoveryPage() }, { "shred", () => new ShredPage() },
         };
