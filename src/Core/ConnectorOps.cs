@@ -238,6 +238,7 @@ namespace Belrerex.SupportTool.Core
                 "belrerex_identity_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".zip");
 
             int n = 0;
+            bool created = false;
             try
             {
                 // CreateNew fails rather than overwrite when two backups land in the same second,
@@ -245,6 +246,7 @@ namespace Belrerex.SupportTool.Core
                 using (var fs = new FileStream(zip, FileMode.CreateNew))
                 using (var za = new ZipArchive(fs, ZipArchiveMode.Create))
                 {
+                    created = true;
                     var root0 = new DirectoryInfo(root);
                     foreach (var e in root0.GetFileSystemInfos())
                     {
@@ -281,7 +283,8 @@ namespace Belrerex.SupportTool.Core
             catch
             {
                 // Deletion errors are swallowed so the original exception is the one rethrown.
-                try { if (File.Exists(zip)) File.Delete(zip); } catch { }   // never leave an unverified "backup" behind
+                // Only a file this call created is removed: an earlier backup of the same name stays.
+                try { if (created && File.Exists(zip)) File.Delete(zip); } catch { }   // never leave an unverified "backup" behind
                 throw;
             }
 
@@ -306,6 +309,7 @@ namespace Belrerex.SupportTool.Core
         {
             // FileShare.ReadWrite|Delete: the connector is usually still running while we back up.
             var entry = za.CreateEntry(entryName, CompressionLevel.Optimal);
+            entry.LastWriteTime = File.GetLastWriteTime(path);   // a restore puts each file's own date back
             // FileShare.ReadWrite and Delete let the copy open files the running connector still
             // has open for writing.
             using (var src = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))

@@ -86,6 +86,7 @@ namespace Belrerex.SupportTool.Pages
             if (!Ui.Confirm(this, "Put back the connector's pairing from this backup?\n\n" + zip)) return;
             Run(() =>
             {
+                if (!ConnectorOps.Stop()) throw new InvalidOperationException("The connector did not close, so nothing was restored. Restart the computer and try again.");
                 ConnectorOps.Restore(zip);
                 return "The pairing was restored. Use 'Start connector' on the Fix page.";
             });

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using Belrerex.SupportTool.Core;
 using Xunit;
 
@@ -41,6 +42,8 @@ namespace Belrerex.SupportTool.Tests
         public void BackupResetAndRestoreRoundTripThePairing()
         {
             string root = Installed();
+            var pairedOn = new DateTime(2023, 11, 20, 8, 15, 0);
+            File.SetLastWriteTime(Path.Combine(root, "identity.json"), pairedOn);
             string zip = ConnectorOps.Backup();
             using (var z = ZipFile.OpenRead(zip))
             {
@@ -71,6 +74,18 @@ namespace Belrerex.SupportTool.Tests
             Assert.Equal("key-bytes", File.ReadAllText(Path.Combine(root, "master.key")));
             Assert.Equal("rows", File.ReadAllText(Path.Combine(root, "state", "queue.db")));
             Assert.True(ConnectorOps.GetStatus().Paired);
+            Assert.Equal(pairedOn, File.GetLastWriteTime(Path.Combine(root, "identity.json")));
+        }
+
+        [Fact]
+        public void ASecondBackupInTheSameSecondKeepsTheFirst()
+        {
+            Installed();
+            while (DateTime.Now.Millisecond > 300) Thread.Sleep(10);
+            string first = ConnectorOps.Backup();
+            Assert.Throws<IOException>(() => ConnectorOps.Backup());
+            Assert.True(File.Exists(first));
+            Assert.Equal(first, ConnectorOps.LastBackup());
         }
 
         [Fact]
