@@ -299,6 +299,7 @@ namespace Belrerex.SupportTool.Core
                 using (var za = new System.IO.Compression.ZipArchive(fs, System.IO.Compression.ZipArchiveMode.Create))
                 {
                     int srcIdx = 0;
+                    var usedRoots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (var src in srcList)
                     {
                         srcIdx++;
@@ -307,6 +308,8 @@ namespace Belrerex.SupportTool.Core
                         // Each source becomes a top-level archive folder; characters outside A-Z,
                         // 0-9, '.', '_' and '-' become '_', e.g. "Tally Data" gives "Tally_Data".
                         root = System.Text.RegularExpressions.Regex.Replace(root, @"[^A-Za-z0-9._-]", "_");
+                        // Two sources named alike (TallyPrime\Data, Tally.ERP9\Data) each keep their own folder.
+                        while (!usedRoots.Add(root)) root += "_" + srcIdx;
                         AddDirRecursive(za, src, src, root, ref filesCopied, ref bytesCopied, progress, ct, 0);
                     }
                 }
@@ -547,7 +550,8 @@ namespace Belrerex.SupportTool.Core
             if (!Settings.GetBool("vault.daily", false) || Settings.GetString("vault.last_day") == today) return null;
             try
             {
-                var sources = (Settings.GetString("vault.sources") ?? "").Split('|').Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
+                var sources = (Settings.GetString("vault.sources") ?? "").Split('|').Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                if (sources.Count == 0) sources = DetectTallySourceDirs();   // as the vault page does on a first run
                 string dir = Settings.GetString("vault.dir");
                 var run = CreateSnapshot(sources, string.IsNullOrWhiteSpace(dir) ? DefaultVaultDir(sources) : dir, "", 30, null, System.Threading.CancellationToken.None);
                 Settings.Set("vault.last_day", today);

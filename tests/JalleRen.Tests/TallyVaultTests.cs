@@ -35,6 +35,11 @@ namespace Belrerex.SupportTool.Tests
             Assert.Equal(3, listed.FileCount);
             Assert.False(listed.Encrypted);
             Assert.Equal(run.Sha256.Substring(0, 12), listed.Sha256Short);
+
+            // Two sources named alike (TallyPrime\Data, Tally.ERP9\Data) keep a folder each.
+            VaultRunResult twin = TallyVault.CreateSnapshot(new[] { data, TallyData() }, vault, "", 30, null, CancellationToken.None);
+            using (var z = ZipFile.OpenRead(twin.Snapshot.FullPath))
+                Assert.Equal(6, z.Entries.Select(e => e.FullName).Distinct().Count());
         }
 
         [Fact]
@@ -78,7 +83,7 @@ namespace Belrerex.SupportTool.Tests
         [Fact]
         public void TheDailySnapshotRunsOnceADayWhenSwitchedOn()
         {
-            string vault = Sandbox.Folder("daily");
+            string vault = Sandbox.Folder("daily"), cwd = Environment.CurrentDirectory;
             Settings.Set("vault.sources", TallyData());
             Settings.Set("vault.dir", vault);
             Settings.Set("vault.last_day", null);
@@ -91,8 +96,16 @@ namespace Belrerex.SupportTool.Tests
                 Assert.Equal(DateTime.Now.ToString("yyyyMMdd"), Settings.GetString("vault.last_day"));
                 Assert.Null(TallyVault.BackUpIfDue());
                 Assert.Single(TallyVault.ListSnapshots(vault));
+
+                // A first run saves no sources: the daily run finds Tally's data folder as the vault page does.
+                Settings.Set("vault.sources", "");
+                Settings.Set("vault.last_day", null);
+                Environment.CurrentDirectory = Sandbox.Folder("drive");
+                File.WriteAllText(@"C:\TallyPrime\tally.ini", "Data = " + TallyData());   // on Linux, a file of that name here
+                Sandbox.Outside(() => Assert.NotNull(TallyVault.BackUpIfDue()));
+                Assert.Equal(2, TallyVault.ListSnapshots(vault).Count);
             }
-            finally { Settings.Set("vault.daily", false); }
+            finally { Settings.Set("vault.daily", false); Environment.CurrentDirectory = cwd; }
         }
     }
 }
