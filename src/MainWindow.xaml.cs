@@ -29,7 +29,7 @@ namespace Belrerex.SupportTool
         readonly Dictionary<string, Func<UserControl>> _factories = new Dictionary<string, Func<UserControl>>
         {
             { "health", () => new HealthPage() }, { "fix", () => new FixPage() }, { "connector", () => new ConnectorPage() },
-            { "clean", () => new CleanPage() }, { "cadoctor", () => new CaDoctorPage() }, { "vault", () => new TallyVaultPage() }, { "suite", () => new DreamSuitePage() },
+            { "clean", () => new CleanPage() }, { "cadoctor", () => new CaDoctorPage() }, { "vault", () => new TallyVaultPage() }, { "suite", () => new DreamSuitePage { TriggerSelfUpdate = SelfUpdate } },
             { "disk", () => new DiskPage() }, { "startup", () => new StartupPage() }, { "programs", () => new ProgramsPage() },
             { "privacy", () => new PrivacyPage() }, { "recovery", () => new RecoveryPage() }, { "shred", () => new ShredPage() },
         };
@@ -47,6 +47,16 @@ namespace Belrerex.SupportTool
             Show(start);
             // The daily vault snapshot runs in the background; a failure is only logged.
             Task.Run(() => TallyVault.BackUpIfDue());
+        }
+
+        /// <summary>The tool's own update: the download the server lists for it, else the apps page.</summary>
+        static void SelfUpdate()
+        {
+            Task.Run(() =>
+            {
+                var self = DreamSuite.ScanApps().FirstOrDefault(a => a.Key == "support_tool");
+                WinTools.OpenUrl(self != null && DreamSuite.IsTrustedUrl(self.DownloadUrl) ? self.DownloadUrl : "https://belrerex.example/apps/");
+            });
         }
 
         void BuildNav()

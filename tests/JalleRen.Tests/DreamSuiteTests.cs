@@ -47,6 +47,23 @@ namespace Belrerex.SupportTool.Tests
         }
 
         [Fact]
+        public void AnUnknownVersionIsNotUpToDateAndMissingPartsCountAsZero()
+        {
+            string listing = "{\"apps\":[{\"key\":\"support_tool\",\"version\":\"" + AppInfo.Version + ".0\"}," +
+                             "{\"key\":\"dream_connector\",\"version\":\"3.1.0\"}]}";
+            using (var server = new LoopbackServer(r => LoopbackServer.Answer(200, listing)))
+            {
+                PairedWith(server.Url);
+                File.Delete(Path.Combine(AppPaths.DataRoot, "connector_freshness.json"));
+                var apps = DreamSuite.ScanApps();
+                Assert.False(apps[0].IsUpdateAvailable);
+                Assert.StartsWith("Up to date", apps[0].StatusText);
+                Assert.False(apps[1].IsUpdateAvailable);
+                Assert.Contains("could not be checked", apps[1].StatusText);
+            }
+        }
+
+        [Fact]
         public void WithTheServerDownTheInstalledAppsAreStillListed()
         {
             PairedWith("http://127.0.0.1:" + LoopbackServer.FreePort());
