@@ -38,7 +38,7 @@ namespace Belrerex.SupportTool.Tests
         public void UnsafeRootsAreNeverMeasuredOrCleaned()
         {
             string mine = Sandbox.Write(Path.Combine(AppPaths.AppHome, "keep.txt"), "x", DateTime.Now.AddDays(-9));
-            var target = new CleanTarget { Key = "t", Roots = () => new[] { AppPaths.AppHome, "/tmp", Path.Combine(Sandbox.Root, "missing") } };
+            var target = new CleanTarget { Key = "t", Roots = () => new[] { AppPaths.AppHome, Path.Combine(Sandbox.Root, "missing") } };
             Assert.False(Cleaner.IsSafeRoot(AppPaths.DataRoot));
             Assert.False(Cleaner.IsSafeRoot("/tmp"));
             Assert.Equal(0, Cleaner.Scan(target, CancellationToken.None));

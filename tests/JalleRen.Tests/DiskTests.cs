@@ -49,6 +49,8 @@ namespace Belrerex.SupportTool.Tests
             Sandbox.Write(Path.Combine(dir, "a", "report.xlsx"), same, DateTime.Now.AddDays(-2));
             Sandbox.Write(Path.Combine(dir, "b", "report copy.xlsx"), same);
             Sandbox.Write(Path.Combine(dir, "c", "other.xlsx"), new string('x', 200 * 1024) + "TAIL");
+            // Same size, head and tail; only the middle differs.
+            Sandbox.Write(Path.Combine(dir, "d", "middle.xlsx"), new string('x', 100 * 1024) + "M" + new string('x', 100 * 1024 - 1) + "tail");
 
             var groups = DiskScan.Duplicates(new[] { dir }, 1024, CancellationToken.None, null, null);
             var g = Assert.Single(groups);

@@ -96,8 +96,7 @@ namespace Belrerex.SupportTool.Tests
                 Assert.Equal(6, server.Requests.Count(q => q.Path == "/api/health"));
                 Assert.Single(server.Requests, q => q.Path == "/api/speedtest");
                 Assert.True(r.AvgLatencyMs > 0 && r.SpeedMbps > 0);
-                Assert.Contains(r.NetworkRating, new[] { "Excellent", "Good", "Fair", "Poor" });
-                Assert.False(string.IsNullOrEmpty(r.Summary));
+                Assert.Equal(DreamSuite.Rate(r.AvgLatencyMs, r.JitterMs, r.SpeedMbps), r.NetworkRating);
             }
             PairedWith("http://127.0.0.1:" + LoopbackServer.FreePort());
             Assert.Equal("Offline", DreamSuite.RunCallReadiness(CancellationToken.None).NetworkRating);
@@ -106,11 +105,19 @@ namespace Belrerex.SupportTool.Tests
         [Fact]
         public void TheRatingFollowsTheWorstFigure()
         {
-            Assert.Equal("Excellent", DreamSuite.Rate(40, 5, 20));
-            Assert.Equal("Good", DreamSuite.Rate(40, 5, 3));
-            Assert.Equal("Fair", DreamSuite.Rate(200, 5, 20));
-            Assert.Equal("Poor", DreamSuite.Rate(40, 100, 20));
-            Assert.Equal("Poor", DreamSuite.Rate(40, 5, 0.5));
+            // Each threshold, just inside and just outside.
+            Assert.Equal("Excellent", DreamSuite.Rate(79, 19, 5));
+            Assert.Equal("Good", DreamSuite.Rate(80, 19, 5));
+            Assert.Equal("Good", DreamSuite.Rate(79, 20, 5));
+            Assert.Equal("Good", DreamSuite.Rate(79, 19, 4.9));
+            Assert.Equal("Good", DreamSuite.Rate(149, 39, 2));
+            Assert.Equal("Fair", DreamSuite.Rate(150, 39, 2));
+            Assert.Equal("Fair", DreamSuite.Rate(149, 40, 2));
+            Assert.Equal("Fair", DreamSuite.Rate(149, 39, 1.9));
+            Assert.Equal("Fair", DreamSuite.Rate(299, 79, 1));
+            Assert.Equal("Poor", DreamSuite.Rate(300, 79, 1));
+            Assert.Equal("Poor", DreamSuite.Rate(299, 80, 1));
+            Assert.Equal("Poor", DreamSuite.Rate(299, 79, 0.9));
         }
     }
 }

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using Belrerex.SupportTool.Core;
 using Xunit;
 
@@ -41,6 +44,58 @@ namespace Belrerex.SupportTool.Tests
                     Assert.DoesNotContain("abc123", log);
                 }
             }
+        }
+
+        [Fact]
+        public void AStoppedUnsignedConnectorAServerErrorAndLoggedErrorsAreReported()
+        {
+            using (var server = new LoopbackServer(r => LoopbackServer.Answer(500, "{}")))
+            {
+                string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                Sandbox.Connector(
+                    "config.json", "{\"dream_url\":\"" + server.Url + "\",\"device_id\":\"dev-1\",\"firm_id\":\"firm-1\"}",
+                    "identity.json", "{}",
+                    "connector.log", now + " ERROR 401 Unauthorized\n" + string.Concat(Enumerable.Repeat(now + " ERROR upload queue full\n", 5)));
+                HealthResult r = HealthRunner.Run(null);
+
+                Func<string, string> status = area => r.Checks.First(c => c.Area == area).Status;
+                Assert.Equal("FAIL", status("Pairing"));
+                Assert.Equal("FAIL", status("Connector"));
+                Assert.Equal("WARN", status("Server"));
+                var logged = r.Checks.Where(c => c.Area == "Activity log" && c.Status == "WARN").ToList();
+                Assert.Contains(logged, c => c.Detail.Contains("sign-in"));
+                Assert.Contains(logged, c => c.Detail.Contains("upload queue full"));
+                Assert.Equal("FAIL", r.Level);
+            }
+        }
+
+        [Fact]
+        public void FixSafeProblemsClearsAStaleLockOnlyWhileTheConnectorIsStoppedAndReportsTheDnsAnswer()
+        {
+            var failed = new HealthResult();
+            failed.Checks.Add(new Check { Area = "Internet", Status = "FAIL" });
+            // ipconfig here is a script that gives the answer the test writes into it.
+            string bin = Sandbox.Folder("bin"), ipconfig = Path.Combine(bin, "ipconfig.exe");
+            Func<string, List<string>> fix = answer =>
+            {
+                File.WriteAllText(ipconfig, "#!/bin/sh\n" + answer + "\n");
+                Process.Start("chmod", "+x \"" + ipconfig + "\"").WaitForExit();
+                return HealthRunner.AutoFixSafe(failed, CancellationToken.None);
+            };
+            Sandbox.Outside(() => Sandbox.WithEnv("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"), () =>
+            {
+                Sandbox.Connector("config.json", "{}");
+                string lockFile = Sandbox.Write(Path.Combine(AppPaths.RoamingRoot, "connector.lock"), "");
+                List<string> log = null;
+                Sandbox.WithEnv("BELREREX_FAKE_RUNNING", "1", () => log = fix("echo Could not flush the DNS Resolver Cache; exit 1"));
+                Assert.True(File.Exists(lockFile));
+                Assert.Equal(new[] { "DNS flush skipped (Could not flush the DNS Resolver Cache)." }, log);
+
+                log = fix("echo Successfully flushed");
+                Assert.False(File.Exists(lockFile));
+                Assert.Equal("Refreshed DNS resolver cache.", log[0]);
+                Assert.Contains("Cleared stale connector lock file.", log);
+            }));
         }
 
         static HealthResult Bundle()
@@ -91,7 +146,7 @@ namespace Belrerex.SupportTool.Tests
                 Assert.Contains("not signed in", HealthRunner.Send(Bundle()).Message);
 
                 PairedWith(server.Url);
-                Sandbox.WithEnv("BELREREX_SUPPORT_URL", "http://support.example.com", () =>
+                Sandbox.WithEnv("BELREREX_SUPPORT_URL", "http://support.invalid", () =>
                     Assert.Contains("not secure (https)", HealthRunner.Send(Bundle()).Message));
                 Assert.Empty(server.Requests);
 

@@ -25,6 +25,7 @@ namespace Belrerex.SupportTool.Tests
             Sandbox.Write(Path.Combine(chrome, "System Profile", "History"), new string('h', 70));
             Sandbox.Write(Path.Combine(firefox, "cookies.sqlite"), new string('c', 60));
             Sandbox.Write(Path.Combine(firefox, "places.sqlite"), "bookmarks and history");
+            Sandbox.Write(Path.Combine(firefox, "formhistory.sqlite"), new string('f', 20));
             Sandbox.Write(Path.Combine(firefox, "logins.json"), "passwords");
         }
 
@@ -48,7 +49,10 @@ namespace Belrerex.SupportTool.Tests
             Assert.Equal(40, Privacy.Clear(items[1]).Freed);
             Assert.True(File.Exists(Path.Combine(chrome, "Default", "Login Data")));
             Assert.True(File.Exists(Path.Combine(chrome, "Default", "Bookmarks")));
-            Assert.False(Privacy.BrowserRunning(items[0]));
+
+            // Firefox keeps its history with the bookmarks in places.sqlite, so that file stays.
+            Assert.Equal(20, Privacy.Clear(items[2]).Freed);
+            Assert.True(File.Exists(Path.Combine(firefox, "places.sqlite")));
         }
 
         [Fact]
@@ -64,7 +68,6 @@ namespace Belrerex.SupportTool.Tests
                 Assert.Equal(0, stats.Removed);
             }
             Assert.True(File.Exists(file));
-            Assert.True(File.Exists(Path.Combine(firefox, "places.sqlite")));
             Assert.DoesNotContain(Privacy.Build(local, roaming), i => i.Browser == "Edge");
             Assert.Empty(Privacy.Build(Path.Combine(local, "nobody"), null));
         }

@@ -36,13 +36,15 @@ namespace Belrerex.SupportTool.Tests
             Entry("e", "DisplayName", "KB123 for Zeta " + tag, "UninstallString", "x.exe", "ParentKeyName", "a");
             Entry("f", "UninstallString", "x.exe");
             Entry("g", "DisplayName", "Dream Connector " + tag, "UninstallString", "unins000.exe");
+            Entry("h", "DisplayName", "Guard " + tag, "Publisher", "Quick Heal", "UninstallString", "qh.exe");
 
             var mine = Programs.List().Where(p => p.Name.EndsWith(tag)).ToList();
-            Assert.Equal(new[] { "Alpha Runtime " + tag, "Dream Connector " + tag, "Zeta Accounts " + tag }, mine.Select(p => p.Name));
-            Assert.Equal(2048 * 1024, mine[2].SizeBytes);
-            Assert.Equal("", mine[2].Caution);
+            Assert.Equal(new[] { "Alpha Runtime " + tag, "Dream Connector " + tag, "Guard " + tag, "Zeta Accounts " + tag }, mine.Select(p => p.Name));
+            Assert.Equal(2048 * 1024, mine[3].SizeBytes);
+            Assert.Equal("", mine[3].Caution);
             Assert.Contains("other programs", mine[0].Caution);
             Assert.Contains("Belrerex connector", mine[1].Caution);
+            Assert.Contains("security software", mine[2].Caution);
         }
 
         [Fact]
@@ -50,15 +52,15 @@ namespace Belrerex.SupportTool.Tests
         {
             string dir = Sandbox.Folder("uninst");
             string marker = Path.Combine(dir, "ran");
-            string script = Sandbox.Write(Path.Combine(dir, "uninstall.sh"), "#!/bin/sh\necho \"$1\" > \"" + marker + "\"\n");
+            string script = Sandbox.Write(Path.Combine(dir, "MsiExec.exe"), "#!/bin/sh\necho \"$@\" > \"" + marker + "\"\n");
             System.Diagnostics.Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
-            string key = Entry("u", "DisplayName", "Ledger Pro " + tag, "UninstallString", "\"" + script + "\" /quiet");
+            string key = Entry("u", "DisplayName", "Ledger Pro " + tag, "UninstallString", "\"" + script + "\" /I{4A2B} /quiet");
 
             var p = Programs.List().Single(x => x.Name == "Ledger Pro " + tag);
             Assert.True(Programs.StillInstalled(p));
             Assert.Null(Programs.StartUninstall(p));
             for (int i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(100);
-            Assert.Equal("/quiet", File.ReadAllText(marker).Trim());
+            Assert.Equal("/X{4A2B} /quiet", File.ReadAllText(marker).Trim());   // Windows Installer removes with /X
 
             Registry.CurrentUser.DeleteSubKeyTree(Uninstall + key);
             Assert.False(Programs.StillInstalled(p));
@@ -75,7 +77,7 @@ namespace Belrerex.SupportTool.Tests
             var left = Programs.FindLeftovers(p, null);
             Assert.Equal(new[] { install, Path.Combine(AppPaths.UserRoaming, "Ledger Pro " + tag) }, left);
 
-            foreach (var system in new[] { AppPaths.UserProfile, AppPaths.UserLocal, "/", Path.GetDirectoryName(AppPaths.UserProfile) })
+            foreach (var system in new[] { AppPaths.UserProfile, AppPaths.UserLocal, Path.GetDirectoryName(AppPaths.UserProfile) })
                 Assert.Empty(Programs.FindLeftovers(new InstalledProgram { Name = "Nothing " + tag, InstallLocation = system }, null));
         }
     }

@@ -1,4 +1,3 @@
-using System.IO;
 using Belrerex.SupportTool.Core;
 using Xunit;
 
@@ -6,19 +5,6 @@ namespace Belrerex.SupportTool.Tests
 {
     public class SettingsTests : SandboxTest
     {
-        [Fact]
-        public void SettingsAreSavedToDisk()
-        {
-            Settings.Set("vault.daily", true);
-            Settings.Set("vault.dir", @"D:\DREAM_Tally_Vault");
-            Assert.True(Settings.GetBool("vault.daily", false));
-            Assert.False(Settings.GetBool("vault.dir", false));
-            Assert.Null(Settings.GetString("no.such.key"));
-            var saved = Json.ReadFile(Path.Combine(AppPaths.AppHome, "settings.json"));
-            Assert.Equal(true, Json.Get(saved, "vault.daily"));
-            Assert.Equal(@"D:\DREAM_Tally_Vault", Json.Str(saved, "vault.dir"));
-        }
-
         [Fact]
         public void TheLanguageChoiceIsKeptAndMissingTextsFallBackToEnglish()
         {

@@ -25,6 +25,12 @@ namespace Belrerex.SupportTool.Tests
             Assert.True(item.CanShred);
             Assert.Equal(3 * 1024 * 1024 + 5, item.Bytes);
 
+            // While the folder takes no new names the shred stops before the name goes: by then
+            // the link sees overwritten bytes, not the original ones.
+            using (Sandbox.Lock(Path.GetDirectoryName(file)))
+                Assert.ThrowsAny<Exception>(() => Shredder.Shred(item, 3, CancellationToken.None));
+            Assert.True(File.ReadAllBytes(witness).Count(b => b == 's') < item.Bytes / 100);
+
             string line = Shredder.Shred(item, 3, CancellationToken.None);
             item.Done = true;
             Assert.StartsWith("Shredded: overwritten 3 times and removed.", line);

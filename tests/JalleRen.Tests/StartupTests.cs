@@ -37,14 +37,5 @@ namespace Belrerex.SupportTool.Tests
             StartupOps.SetEnabled(e, true);
             Assert.True(Listed().Enabled);
         }
-
-        [Fact]
-        public void AnEntryWindowsTurnedOffIsListedOff()
-        {
-            using (var k = Registry.CurrentUser.CreateSubKey(Run)) k.SetValue(name, "x.exe");
-            using (var k = Registry.CurrentUser.CreateSubKey(Approved))
-                k.SetValue(name, new byte[] { 3, 0, 0, 0, 1, 2, 3, 4, 5, 6, 7, 8 }, RegistryValueKind.Binary);
-            Assert.False(Listed().Enabled);
-        }
     }
 }

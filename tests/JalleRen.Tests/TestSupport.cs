@@ -8,7 +8,7 @@ using System.Threading;
 using Belrerex.SupportTool.Core;
 using Xunit;
 
-// AppPaths and Settings are static: the tests share one sandbox and run one at a time.
+// AppPaths and Settings are static: the tests of a run share one sandbox and run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Belrerex.SupportTool.Tests
@@ -16,14 +16,14 @@ namespace Belrerex.SupportTool.Tests
     /// <summary>The self-test sandbox every test works in, with a fresh connector folder on demand.</summary>
     public static class Sandbox
     {
-        /// <summary>Emptied when the tests start, so no run leaves another's files behind.</summary>
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "jalleren-tests");
+        /// <summary>A folder of this run's own, so two runs on one machine never share files; removed when the run ends.</summary>
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "jalleren-tests-" + Guid.NewGuid().ToString("N"));
 
         static readonly string[] Args = { "--selftest", Path.Combine(Root, "selftest.txt"), "--sandbox", Root };
 
         static Sandbox()
         {
-            if (Directory.Exists(Root)) Directory.Delete(Root, true);
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => { try { Directory.Delete(Root, true); } catch { } };
         }
 
         /// <summary>Puts AppPaths in the sandbox; every test starts with it.</summary>
