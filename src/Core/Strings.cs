@@ -544,31 +544,16 @@ namespace Belrerex.SupportTool.Core
         /// The daily snapshot (vault.daily): once a day, with the saved sources and vault folder
         /// and no passphrase (none is stored), keeping 30 as the page does. Null when not due or failed.
         /// </summary>
-        /// <summary>The saved source folders; on a first run, with none saved, the detected ones.</summary>
-        public static List<string> SavedSources()
-        {
-            var sources = (Settings.GetString("vault.sources") ?? "").Split('|').Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            return sources.Count > 0 ? sources : DetectTallySourceDirs();   // first run: auto-detect default install paths
-        }
-
-        /// <summary>
-        /// The saved vault folder, or else a default derived from the sources, so sources must be
-        /// loaded first.
-        /// </summary>
-        public static string SavedVaultDir(List<string> sources)
-        {
-            var vdir = Settings.GetString("vault.dir");
-            return !string.IsNullOrWhiteSpace(vdir) ? vdir : DefaultVaultDir(sources);
-        }
-
         public static VaultRunResult BackUpIfDue()
         {
             string today = DateTime.Now.ToString("yyyyMMdd");
             if (!Settings.GetBool("vault.daily", false) || Settings.GetString("vault.last_day") == today) return null;
             try
             {
-                var sources = SavedSources();
-                var run = CreateSnapshot(sources, SavedVaultDir(sources), "", 30, null, System.Threading.CancellationToken.None);
+                var sources = (Settings.GetString("vault.sources") ?? "").Split('|').Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+                if (sources.Count == 0) sources = DetectTallySourceDirs();   // as the vault page does on a first run
+                string dir = Settings.GetString("vault.dir");
+                var run = CreateSnapshot(sources, string.IsNullOrWhiteSpace(dir) ? DefaultVaultDir(sources) : dir, "", 30, null, System.Threading.CancellationToken.None);
                 Settings.Set("vault.last_day", today);
                 Log.Write("vault: daily snapshot " + run.Snapshot.FileName);
                 return run;

@@ -57,9 +57,16 @@ namespace Belrerex.SupportTool.Pages
 
         void LoadSettings()
         {
-            // The daily snapshot (TallyVault.BackUpIfDue) picks its sources and folder the same way.
-            _sources = TallyVault.SavedSources();
-            _vaultDir = TallyVault.SavedVaultDir(_sources);
+            var srcs = Settings.GetString("vault.sources");
+            if (!string.IsNullOrWhiteSpace(srcs))
+                _sources = srcs.Split('|').Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (_sources.Count == 0)
+                _sources = TallyVault.DetectTallySourceDirs();   // first run: auto-detect default install paths
+
+            var vdir = Settings.GetString("vault.dir");
+            // A saved vault folder wins; otherwise a default is derived from the sources loaded
+            // just above, so sources must be loaded first.
+            _vaultDir = !string.IsNullOrWhiteSpace(vdir) ? vdir : TallyVault.DefaultVaultDir(_sources);
 
             ChkDailyAuto.IsChecked = Settings.GetBool("vault.daily", false);
             RenderConfig();
