@@ -918,8 +918,11 @@ public static class FileRecovery
         var got = 0;
         while (got < total)
         {
-            if (!ReadFile(h, raw, total - got, out var n, IntPtr.Zero) || n <= 0)
+            // Each read lands in its own buffer and is copied in after what already arrived.
+            var part = new byte[total - got];
+            if (!ReadFile(h, part, part.Length, out var n, IntPtr.Zero) || n <= 0)
                 break;
+            Buffer.BlockCopy(part, 0, raw, got, n);
             got += n;
             // After a short read the pointer is re-seated explicitly before the loop asks for the
             // rest.

@@ -458,8 +458,8 @@ namespace Belrerex.SupportTool.Core
         static void ScanLogs(Action<string, string, string, string> add)
         {
             var all = new List<string>();
-            // Both logs are merged into one list with no time ordering. The last hit for a
-            // signature is whichever comes last in this list, not always the newest by time.
+            // Both logs are merged into one list with no time ordering, so the newest hit for a
+            // signature is found by its timestamp, not by its place in this list.
             foreach (string f in new[] { "connector.log", "connector-supervisor.log" })
                 all.AddRange(Files.Tail(P(f), 3000, 2 * 1024 * 1024));
             if (all.Count == 0) return;
@@ -468,9 +468,9 @@ namespace Belrerex.SupportTool.Core
             {
                 var hits = all.Where(delegate(string l) { return l.IndexOf(sig[0], StringComparison.OrdinalIgnoreCase) >= 0; }).ToList();
                 if (hits.Count == 0) continue;
-                // A hit with no leading timestamp counts as recent, so it is reported as a WARN,
-                // never as an old issue.
-                DateTime? when = TimeOf(hits[hits.Count - 1]);
+                // When the last hit in the list has no leading timestamp, it counts as recent, so it
+                // is reported as a WARN, never as an old issue.
+                DateTime? when = TimeOf(hits[hits.Count - 1]).HasValue ? hits.Max(delegate(string l) { return TimeOf(l); }) : null;
                 if (when.HasValue && (DateTime.Now - when.Value).TotalHours > 48)
                 {
                     add("Activity log", "OK", "Old issue, already past (last seen " + when.Value.ToString("dd MMM HH:mm") + "): " + sig[2], null);

@@ -411,12 +411,14 @@ namespace Belrerex.SupportTool.Core
                 // entries expect.
                 string rel = f.FullName.Substring(rootDir.Length).TrimStart('\\').Replace('\\', '/');
                 string entryName = rootTag + "/" + rel;
+                bool entryMade = false;
                 try
                 {
                     // Open with maximal share so Tally / Busy / Marg holding the file open does not skip it.
                     using (var src = new FileStream(f.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                     {
                         var entry = za.CreateEntry(entryName, System.IO.Compression.CompressionLevel.Optimal);
+                        entryMade = true;
                         entry.LastWriteTime = f.LastWriteTime;
                         using (var dst = entry.Open()) src.CopyTo(dst);
                     }
@@ -426,7 +428,9 @@ namespace Belrerex.SupportTool.Core
                     if (progress != null && fileCount % 25 == 0)
                         progress("Snapshotting " + fileCount + " files (" + Files.Size(rawBytes) + ")...");
                 }
-                catch (Exception ex) { Log.Write("vault: skipped " + f.Name + ": " + ex.Message); }
+                // A file that cannot be opened is skipped. One that fails partway already has a cut-off
+                // entry in the archive, so the whole snapshot fails instead.
+                catch (Exception ex) when (!entryMade) { Log.Write("vault: skipped " + f.Name + ": " + ex.Message); }
             }
             foreach (var sub in di.EnumerateDirectories())
             {

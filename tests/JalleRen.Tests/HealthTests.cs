@@ -55,7 +55,9 @@ namespace Belrerex.SupportTool.Tests
                 Sandbox.Connector(
                     "config.json", "{\"dream_url\":\"" + server.Url + "\",\"device_id\":\"dev-1\",\"firm_id\":\"firm-1\"}",
                     "identity.json", "{}",
-                    "connector.log", now + " ERROR 401 Unauthorized\n" + string.Concat(Enumerable.Repeat(now + " ERROR upload queue full\n", 5)));
+                    "connector.log", now + " ERROR 401 Unauthorized\n" + string.Concat(Enumerable.Repeat(now + " ERROR upload queue full\n", 5)),
+                    // The supervisor's log comes later in the scan but holds an older hit.
+                    "connector-supervisor.log", DateTime.Now.AddDays(-5).ToString("yyyy-MM-dd HH:mm:ss") + " ERROR 401 Unauthorized\n");
                 HealthResult r = HealthRunner.Run(null);
 
                 Func<string, string> status = area => r.Checks.First(c => c.Area == area).Status;
