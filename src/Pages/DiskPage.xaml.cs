@@ -111,6 +111,7 @@ namespace Belrerex.SupportTool.Pages
             _cts = new CancellationTokenSource();
             var ct = _cts.Token;
             Crumb.Text = path;
+            var shown = SpaceRows.ItemsSource;   // put back when this folder is not measured
             SpaceRows.ItemsSource = null;
             SpaceBusy.Visibility = BtnSpaceStop.Visibility = Visibility.Visible;
             BtnUp.IsEnabled = BtnOpenHere.IsEnabled = false;
@@ -132,13 +133,15 @@ namespace Belrerex.SupportTool.Pages
             {
                 SpaceNote.Text = "Stopped.";
                 // When stopping the very first look-in from the drive list there is no folder to
-                // return to, so the drive list is built again.
-                if (_path == null) ShowDrives(); else Crumb.Text = _path;
+                // return to, so the drive list is built again; otherwise the last folder shown
+                // comes back with its rows.
+                if (_path == null) ShowDrives(); else { Crumb.Text = _path; SpaceRows.ItemsSource = shown; }
             }
             catch (Exception ex)
             {
                 Log.Write("space scan failed: " + ex);
                 SpaceNote.Text = "This folder could not be measured: " + ex.Message;
+                if (_path != null) { Crumb.Text = _path; SpaceRows.ItemsSource = shown; }
             }
             finally
             {
@@ -358,6 +361,8 @@ namespace Belrerex.SupportTool.Pages
                                   "You can put them back from the Recycle Bin if you change your mind."))
                 return;
             SetFilesBusy(true);
+            _cts = new CancellationTokenSource();
+            var ct = _cts.Token;
             long freed = 0;
             int failed = 0;
             string firstError = null;
@@ -365,6 +370,8 @@ namespace Belrerex.SupportTool.Pages
             {
                 foreach (FoundFile file in chosen)
                 {
+                    // Stop ends the run between files; the files not reached stay ticked.
+                    if (ct.IsCancellationRequested) break;
                     // Files are recycled one at a time and each failure is counted rather than
                     // thrown, so one locked file does not stop the rest; a failed file is unticked
                     // so the total shows only what is still waiting.

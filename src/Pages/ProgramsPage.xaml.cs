@@ -91,14 +91,16 @@ namespace Belrerex.SupportTool.Pages
             // they are never shown next to another program's message.
             Leftovers.ItemsSource = null;
             LeftoverTitle.Visibility = Visibility.Collapsed;
+            // Set before the uninstaller starts, so a second Remove meanwhile is refused too.
+            _waiting = true;
             string err = await Task.Run(() => Programs.StartUninstall(p));
             if (err != null)
             {
+                _waiting = false;
                 Show(err, false);
                 return;
             }
 
-            _waiting = true;
             _waitCts = new CancellationTokenSource();
             var ct = _waitCts.Token;
             Show("The uninstaller for \"" + p.Name + "\" has opened. Finish its steps; this page updates by itself.", true);
