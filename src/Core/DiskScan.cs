@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -84,9 +85,9 @@ namespace Belrerex.SupportTool.Core
             // At this point items holds only the subfolders, so this adds up the subfolder sizes
             // and every loose file at this level. Each Share below is measured against this
             // figure.
-            long denominator = System.Linq.Enumerable.Sum(items, i => i.Bytes) + totalExtras;
+            long denominator = items.Sum(i => i.Bytes) + totalExtras;
 
-            var looseFiles = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(fileInfos, SafeLength));
+            var looseFiles = fileInfos.OrderByDescending(SafeLength).ToList();
             int named = 0;
             for (int i = 0; i < looseFiles.Count; i++)
             {
@@ -104,13 +105,13 @@ namespace Belrerex.SupportTool.Core
             if (looseCount > 0)
                 items.Add(new SpaceItem { Name = looseCount + " other file" + (looseCount == 1 ? "" : "s") + " in this folder", Bytes = looseBytes });
 
-            var ordered = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(items, i => i.Bytes));
+            var ordered = items.OrderByDescending(i => i.Bytes).ToList();
             // Bars are scaled to the biggest row, which fills 100%, not to the folder total.
             // Max(1, …) keeps an all-zero listing from dividing by zero.
-            long denom2 = ordered.Count > 0 ? Math.Max(1, ordered[0].Bytes) : 1;
+            long largest = ordered.Count > 0 ? Math.Max(1, ordered[0].Bytes) : 1;
             foreach (var it in ordered)
             {
-                it.Bar = 100.0 * it.Bytes / denom2;
+                it.Bar = 100.0 * it.Bytes / largest;
                 it.Share = denominator > 0 ? (100.0 * it.Bytes / denominator).ToString("0.#") + "% of this folder" : "";
             }
             return ordered;
@@ -180,7 +181,7 @@ namespace Belrerex.SupportTool.Core
             }
             // Empty paths and folders that do not exist are dropped. The same folder reached
             // twice, differing only in case, is kept once.
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(roots, r => !string.IsNullOrEmpty(r) && Directory.Exists(r)), StringComparer.OrdinalIgnoreCase));
+            return roots.Where(r => !string.IsNullOrEmpty(r) && Directory.Exists(r)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         // data files of accounting software and databases: a folder holding one is that software's data,
@@ -249,9 +250,7 @@ namespace Belrerex.SupportTool.Core
                 Collect(new DirectoryInfo(root), minBytes, files, ct, progress, ref seen, true);
             }
             // the same file reached twice is still one file on disk
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.GroupBy(files, f => f.FullName, StringComparer.OrdinalIgnoreCase),
-                g => System.Linq.Enumerable.First(g)));
+            return files.GroupBy(f => f.FullName, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
         }
 
         static FoundFile ToFound(FileInfo f)
@@ -266,9 +265,8 @@ namespace Belrerex.SupportTool.Core
         /// <summary>The biggest single files, most space first.</summary>
         public static List<FoundFile> Largest(IEnumerable<string> roots, long minBytes, int max, CancellationToken ct, Action<long> progress)
         {
-            var biggest = System.Linq.Enumerable.Take(
-                System.Linq.Enumerable.OrderByDescending(CollectAll(roots, minBytes, ct, progress), f => f.Length), max);
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(biggest, ToFound));
+            var biggest = CollectAll(roots, minBytes, ct, progress).OrderByDescending(f => f.Length).Take(max);
+            return biggest.Select(ToFound).ToList();
         }
 
         /// <summary>
@@ -284,8 +282,7 @@ namespace Belrerex.SupportTool.Core
             var groups = new List<List<FoundFile>>();
 
             // size first - an unrelated file of the same size just means a few extra quick hashes
-            var bySize = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(System.Linq.Enumerable.GroupBy(candidates, f => f.Length),
-                g => System.Linq.Enumerable.Count(g) > 1));
+            var bySize = candidates.GroupBy(f => f.Length).Where(g => g.Count() > 1).ToList();
 
             if (stage != null) stage("Comparing files that are the same size...");
             foreach (var bucket in bySize)
@@ -293,22 +290,16 @@ namespace Belrerex.SupportTool.Core
                 ct.ThrowIfCancellationRequested();
                 // The quick hash runs only inside a same-size bucket, and the full hash only
                 // inside a quick-hash match. Most files are never read in full.
-                var quick = System.Linq.Enumerable.Where(
-                    System.Linq.Enumerable.GroupBy(bucket, f => HashOf(f, true, ct)),
-                    g => g.Key != null && System.Linq.Enumerable.Count(g) > 1);
+                var quick = bucket.GroupBy(f => HashOf(f, true, ct)).Where(g => g.Key != null && g.Count() > 1);
                 foreach (var q in quick)
                 {
-                    var full = System.Linq.Enumerable.Where(
-                        System.Linq.Enumerable.GroupBy(q, f => HashOf(f, false, ct)),
-                        g => g.Key != null && System.Linq.Enumerable.Count(g) > 1);
+                    var full = q.GroupBy(f => HashOf(f, false, ct)).Where(g => g.Key != null && g.Count() > 1);
                     foreach (var g in full)
-                        groups.Add(System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-                            System.Linq.Enumerable.OrderBy(g, f => f.LastWriteTimeUtc), ToFound)));
+                        groups.Add(g.OrderBy(f => f.LastWriteTimeUtc).Select(ToFound).ToList());
                 }
             }
 
-            groups = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(groups,
-                g => g[0].Bytes * (g.Count - 1)));
+            groups = groups.OrderByDescending(g => g[0].Bytes * (g.Count - 1)).ToList();
             for (int i = 0; i < groups.Count; i++)
             {
                 foreach (var f in groups[i]) f.Group = i;
@@ -365,8 +356,8 @@ namespace Belrerex.SupportTool.Core
         /// <summary>The group in which every copy is selected for deletion, or -1 when there is none.</summary>
         public static int GroupLosingEverything(IEnumerable<FoundFile> all)
         {
-            foreach (var g in System.Linq.Enumerable.GroupBy(all, f => f.Group))
-                if (System.Linq.Enumerable.All(g, f => f.Selected)) return g.Key;
+            foreach (var g in all.GroupBy(f => f.Group))
+                if (g.All(f => f.Selected)) return g.Key;
             return -1;
         }
 
