@@ -30,7 +30,7 @@ namespace Belrerex.SupportTool
                 Shutdown(hr.Fails > 0 ? 2 : 0); return;
             }
             // Last-chance guards: keep the wizard alive and log the details.
-            DispatcherUnhandledException += (s2, a) =>
+            DispatcherUnhandledException += (s, a) =>
             {
                 Log.Write("CRASH (ui): " + a.Exception);
                 MessageBox.Show("Something went wrong inside the Support Tool. Nothing on this computer was changed by the error.\n\n"
@@ -39,7 +39,7 @@ namespace Belrerex.SupportTool
                 // Marking it handled keeps the app running after a UI-thread exception.
                 a.Handled = true;
             };
-            AppDomain.CurrentDomain.UnhandledException += (s2, a) => Log.Write("CRASH: " + a.ExceptionObject);
+            AppDomain.CurrentDomain.UnhandledException += (s, a) => Log.Write("CRASH: " + a.ExceptionObject);
 
             // Single instance. When a start page was requested, retry for ~3 s,
             // then surface the running instance and exit cleanly.

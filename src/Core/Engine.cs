@@ -426,11 +426,11 @@ namespace Belrerex.SupportTool.Core
             var cand = new List<int>();
             try
             {
-                double? d1 = Json.Num(Json.ReadFile(Path.Combine(AppPaths.DataRoot, "tally_port.json")), "port");
-                double? d2 = Json.Num(Json.ReadFile(Path.Combine(AppPaths.DataRoot, "health_snapshot.json")), "tally_gatekeeper", "tally_port");
+                double? savedPort = Json.Num(Json.ReadFile(Path.Combine(AppPaths.DataRoot, "tally_port.json")), "port");
+                double? gatekeeperPort = Json.Num(Json.ReadFile(Path.Combine(AppPaths.DataRoot, "health_snapshot.json")), "tally_gatekeeper", "tally_port");
                 // A fractional stored port is truncated by the cast, so 9000.7 becomes 9000.
-                if (d1.HasValue) cand.Add((int)d1.Value);
-                if (d2.HasValue) cand.Add((int)d2.Value);
+                if (savedPort.HasValue) cand.Add((int)savedPort.Value);
+                if (gatekeeperPort.HasValue) cand.Add((int)gatekeeperPort.Value);
             }
             catch { }
             cand.Add(9000);
@@ -500,19 +500,19 @@ namespace Belrerex.SupportTool.Core
 
         private static string FindEmSignerExe()
         {
-            string p1 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            string p2 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+            string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
 
             var paths = new[]
             {
-                Path.Combine(p2, "eMudhra", "emSignerGSTN", "emSignerGSTN.exe"),
-                Path.Combine(p2, "eMudhra", "emSigner", "emSigner.exe"),
-                Path.Combine(p1, "eMudhra", "emSignerGSTN", "emSignerGSTN.exe"),
-                Path.Combine(p1, "eMudhra", "emSigner", "emSigner.exe"),
+                Path.Combine(programFilesX86, "eMudhra", "emSignerGSTN", "emSignerGSTN.exe"),
+                Path.Combine(programFilesX86, "eMudhra", "emSigner", "emSigner.exe"),
+                Path.Combine(programFiles, "eMudhra", "emSignerGSTN", "emSignerGSTN.exe"),
+                Path.Combine(programFiles, "eMudhra", "emSigner", "emSigner.exe"),
                 @"C:\emSigner\emSigner.exe",
                 @"C:\emSignerGSTN\emSignerGSTN.exe",
-                Path.Combine(p2, "eMudhra Limited", "emSigner", "emSigner.exe"),
-                Path.Combine(p2, "C-DAC", "emBridge", "emBridge.exe")
+                Path.Combine(programFilesX86, "eMudhra Limited", "emSigner", "emSigner.exe"),
+                Path.Combine(programFilesX86, "C-DAC", "emBridge", "emBridge.exe")
             };
 
             return paths.FirstOrDefault(File.Exists);

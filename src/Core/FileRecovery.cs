@@ -520,10 +520,10 @@ public static class FileRecovery
 
                 try
                 {
-                    var live_fi = new FileInfo(live);
+                    var liveFile = new FileInfo(live);
                     // Treats a file as unchanged when the sizes match and the write times are
                     // within 5 minutes. Only differing older versions are listed.
-                    if (live_fi.Length == fi.Length && Math.Abs((live_fi.LastWriteTimeUtc - fi.LastWriteTimeUtc).TotalMinutes) <= 5)
+                    if (liveFile.Length == fi.Length && Math.Abs((liveFile.LastWriteTimeUtc - fi.LastWriteTimeUtc).TotalMinutes) <= 5)
                         continue; // Identical to what's live now -- nothing recoverable here.
                     // Keying by snapshot time allows one older version per restore point for the
                     // same live path.

@@ -78,7 +78,7 @@ namespace Belrerex.SupportTool.Core
             return false;
         }
 
-        // ------------------------------------------------------------------ 1. the full check
+        // ------------------------------------------------------------------ the full check
         public static HealthResult Run(Action<string> progress)
         {
             if (progress == null) progress = delegate(string s) { };
@@ -416,13 +416,13 @@ namespace Belrerex.SupportTool.Core
                 }
             }
             var ports = new List<int>();
-            var tport = Json.Num(Json.ReadFile(P("tally_port.json")), "port");
-            var ports9000 = Json.Num(snap, "tally_gatekeeper", "tally_port");
+            var savedPort = Json.Num(Json.ReadFile(P("tally_port.json")), "port");
+            var gatekeeperPort = Json.Num(snap, "tally_gatekeeper", "tally_port");
             // Candidate order: the saved port first, then the connector's gatekeeper port, then
             // 9000. Out-of-range values and duplicates are dropped below, and the first open port
             // wins.
-            if (tport.HasValue) ports.Add((int)tport.Value);
-            if (ports9000.HasValue) ports.Add((int)ports9000.Value);
+            if (savedPort.HasValue) ports.Add((int)savedPort.Value);
+            if (gatekeeperPort.HasValue) ports.Add((int)gatekeeperPort.Value);
             ports.Add(9000); // stock TallyPrime
             foreach (int port in ports.Where(delegate(int x) { return x > 0 && x < 65536; }).Distinct())
                 if (TestPort("127.0.0.1", port, 1500))
