@@ -57,7 +57,7 @@ namespace Belrerex.SupportTool.Core
                     if (!target.IsRecycleBin) { string dir = Path.Combine(croot, target.Key, "Temp"); target.Roots = () => new[]{ dir }; target.NeedsAdmin = false; }
             }
 
-            // The default selection leaves out the recycle bin, and line 59 never selects it even
+            // The default selection leaves out the recycle bin, and the loop below never selects it even
             // if it is listed in the saved setting.
             string[] sel = (Settings.GetString("clean.selected") ?? "temp,browser,thumbs,dumps,wintemp,wu,do,cbs").Split(',');
             foreach (var x in t) x.Selected = !x.IsRecycleBin && sel.Contains(x.Key);

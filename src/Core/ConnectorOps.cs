@@ -247,8 +247,7 @@ namespace Belrerex.SupportTool.Core
                 using (var za = new ZipArchive(fs, ZipArchiveMode.Create))
                 {
                     created = true;
-                    var root0 = new DirectoryInfo(root);
-                    foreach (var e in root0.GetFileSystemInfos())
+                    foreach (var e in new DirectoryInfo(root).GetFileSystemInfos())
                     {
                         if (SkipInBackup(e.Name)) continue;
                         // Links at the top are skipped so the backup cannot pull in files from

@@ -232,10 +232,7 @@ namespace Belrerex.SupportTool.Core
                     // A drive needs more than 200 MB free (209,715,200 bytes) to be picked; the
                     // first qualifying drive wins.
                     if (d.AvailableFreeSpace > 200L * 1024 * 1024)
-                    {
-                        string candidate = normalized + "\\DREAM_Tally_Vault";
-                        return candidate;
-                    }
+                        return normalized + "\\DREAM_Tally_Vault";
                 }
             }
             catch { }
@@ -728,7 +725,7 @@ namespace Belrerex.SupportTool.Core
             // Every byte is compared before deciding, so the time taken does not depend on where
             // the first mismatch sits.
             int diff = 0;
-            for (int i = 0; i < 32; i++) diff |= claimedMac[i] ^ computedMac[i];
+            for (int i = 0; i < macSize; i++) diff |= claimedMac[i] ^ computedMac[i];
             // Decryption only starts after the MAC matches, so a wrong passphrase and a tampered
             // file both stop here with the same message and no plaintext is written.
             if (diff != 0) throw new InvalidOperationException("Incorrect vault passphrase or corrupted backup.");

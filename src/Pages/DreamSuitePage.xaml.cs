@@ -69,8 +69,7 @@ namespace Belrerex.SupportTool.Pages
             {
                 // The scan runs off the UI thread. Only the ItemsSource assignment after the await
                 // touches controls. On failure the previous list stays on screen.
-                var list = await Task.Run(() => DreamSuite.ScanApps());
-                AppsList.ItemsSource = list;
+                AppsList.ItemsSource = await Task.Run(() => DreamSuite.ScanApps());
             }
             catch (Exception ex)
             {

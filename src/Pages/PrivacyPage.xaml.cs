@@ -75,11 +75,8 @@ namespace Belrerex.SupportTool.Pages
             {
                 // Items are measured one after another. Each size is set on the UI thread after
                 // its await, so the total updates row by row.
-                foreach (var item in _items)
-                {
-                    var i = item;
+                foreach (var i in _items)
                     i.SizeBytes = await Task.Run(() => Privacy.Measure(i));
-                }
             }
             catch (Exception ex)
             {
@@ -137,9 +134,8 @@ namespace Belrerex.SupportTool.Pages
             int failed = 0;
             try
             {
-                foreach (var item in chosen)
+                foreach (var i in chosen)
                 {
-                    var i = item;
                     // A failure on one item is recorded and the loop moves on, so the other items
                     // are still cleared.
                     try

@@ -25,8 +25,7 @@ namespace Belrerex.SupportTool.Pages
             {
                 // Reading the startup list runs off the UI thread; the Busy bar shows until it
                 // ends, whether it succeeds or fails.
-                List<StartupEntry> all = await Task.Run(() => StartupOps.List());
-                _entries = all;
+                _entries = await Task.Run(() => StartupOps.List());
                 // The list is a plain List, not an observable one, so a row's state change does
                 // not refresh the view; the summary is rebuilt by hand after each toggle.
                 Rows.ItemsSource = _entries;
