@@ -916,13 +916,17 @@ public static class FileRecovery
             return null;
 
         var got = 0;
+        byte[]? part = null;
         while (got < total)
         {
-            // Each read lands in its own buffer and is copied in after what already arrived.
-            var part = new byte[total - got];
-            if (!ReadFile(h, part, part.Length, out var n, IntPtr.Zero) || n <= 0)
+            // The first read fills raw directly. ReadFile always writes at the start of its buffer,
+            // so a read after a short one lands in a spare buffer and is copied in after what
+            // already arrived.
+            var into = got == 0 ? raw : (part ??= new byte[total - got]);
+            if (!ReadFile(h, into, total - got, out var n, IntPtr.Zero) || n <= 0)
                 break;
-            Buffer.BlockCopy(part, 0, raw, got, n);
+            if (got > 0)
+                Buffer.BlockCopy(part!, 0, raw, got, n);
             got += n;
             // After a short read the pointer is re-seated explicitly before the loop asks for the
             // rest.
