@@ -103,25 +103,25 @@ namespace Belrerex.SupportTool.Core
         {
             string cmd = (p.UninstallCommand ?? "").Trim();
             if (cmd == "") return "\"" + p.Name + "\" has no uninstaller registered. Remove it from Windows Settings > Apps instead.";
-            string exe, args;
-            if (cmd.StartsWith("\""))
-            {
-                int end = cmd.IndexOf('"', 1);
-                exe = end > 0 ? cmd.Substring(1, end - 1) : cmd.Trim('"');
-                args = end > 0 ? cmd.Substring(end + 1).Trim() : "";
-            }
-            else
-            {
-                int exeEnd = cmd.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-                int split = exeEnd >= 0 ? exeEnd + 4 : cmd.IndexOf(' ');
-                exe = split > 0 && split < cmd.Length ? cmd.Substring(0, split) : cmd;
-                args = split > 0 && split < cmd.Length ? cmd.Substring(split).Trim() : "";
-            }
-            // Windows Installer entries often say /I (change); removal is /X.
-            if (Path.GetFileName(exe).Equals("msiexec.exe", StringComparison.OrdinalIgnoreCase) || exe.Equals("msiexec", StringComparison.OrdinalIgnoreCase))
-                args = System.Text.RegularExpressions.Regex.Replace(args, @"(^|\s)/I", "$1/X", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             try
             {
+                string exe, args;
+                if (cmd.StartsWith("\""))
+                {
+                    int end = cmd.IndexOf('"', 1);
+                    exe = end > 0 ? cmd.Substring(1, end - 1) : cmd.Trim('"');
+                    args = end > 0 ? cmd.Substring(end + 1).Trim() : "";
+                }
+                else
+                {
+                    int exeEnd = cmd.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+                    int split = exeEnd >= 0 ? exeEnd + 4 : cmd.IndexOf(' ');
+                    exe = split > 0 && split < cmd.Length ? cmd.Substring(0, split) : cmd;
+                    args = split > 0 && split < cmd.Length ? cmd.Substring(split).Trim() : "";
+                }
+                // Windows Installer entries often say /I (change); removal is /X.
+                if (Path.GetFileName(exe).Equals("msiexec.exe", StringComparison.OrdinalIgnoreCase) || exe.Equals("msiexec", StringComparison.OrdinalIgnoreCase))
+                    args = System.Text.RegularExpressions.Regex.Replace(args, @"(^|\s)/I", "$1/X", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 using (Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = true })) { }
                 Log.Write("programs: uninstaller started for " + p.Name);
                 return null;
